@@ -35,6 +35,7 @@ using Microsoft.Web.WebView2.Wpf;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using EnumerationOptions = System.IO.EnumerationOptions;
 using WinApplication = System.Windows.Application;
 using WinBrush = System.Windows.Media.Brush;
 using WinClipboard = System.Windows.Clipboard;
