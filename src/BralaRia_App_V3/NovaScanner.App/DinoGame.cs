@@ -39,7 +39,7 @@ public class DinoGame : Canvas
     bool _running, _grounded, _ducking;
     int _score, _high;
 
-    readonly Sfx _sfx = new();
+    readonly RetroSfx _sfx = new();
     bool _muted;
 
     // built-in characters: rectangles in design units, scaled to fit the body slot
@@ -371,108 +371,114 @@ public class DinoGame : Canvas
 
     void UpdateScoreText() => _scoreText.Text =
         $"{(_muted ? "🔇" : $"🔊{Math.Round(_sfx.Volume * 100),3:0}%")}  HI {_high:D5}   {_score:D5}";
+}
 
-    /// <summary>
-    /// Generates every effect as a short 16-bit mono WAV in memory and plays it through
-    /// SoundPlayer (WAV is the one PCM format .NET plays with zero sound-library deps).
-    /// Rebuilt when the volume changes. Errors are swallowed — audio is never fatal.
-    /// </summary>
-    sealed class Sfx
+/// <summary>
+/// Generates every effect as a short 16-bit mono WAV in memory and plays it through
+/// SoundPlayer (WAV is the one PCM format .NET plays with zero sound-library deps).
+/// Rebuilt when the volume changes. Errors are swallowed — audio is never fatal.
+/// </summary>
+internal sealed class RetroSfx
+{
+    const int Rate = 44100;
+    SoundPlayer? _jump, _point, _over, _good;
+    double _vol = 0.7;
+
+    public RetroSfx() => Rebuild();
+
+    public double Volume => _vol;
+
+    public void SetVolume(double v)
     {
-        const int Rate = 44100;
-        SoundPlayer? _jump, _point, _over;
-        double _vol = 0.7;
+        v = Math.Clamp(v, 0, 1);
+        if (Math.Abs(v - _vol) < 1e-6) return;
+        _vol = v;
+        Rebuild();
+    }
 
-        public Sfx() => Rebuild();
+    void Rebuild()
+    {
+        var old = new[] { _jump, _point, _over, _good };
+        _jump = Make(Tone(110, t => Lerp(620, 1020, t), 0.32 * _vol));           // quick rising blip
+        _point = Make(Concat(Tone(70, _ => 1180, 0.3 * _vol),                   // two-note up-tick
+                             Silence(45),
+                             Tone(95, _ => 1480, 0.3 * _vol)));
+        _over = Make(Tone(320, t => Lerp(440, 130, t), 0.34 * _vol));           // falling crash
+        _good = Make(Concat(Tone(90, _ => 880, 0.3 * _vol),                     // rising two-note chime
+                            Tone(160, _ => 1320, 0.3 * _vol)));
+        foreach (var p in old) p?.Dispose();
+    }
 
-        public double Volume => _vol;
+    public void Jump() => SafePlay(_jump);
+    public void Point() => SafePlay(_point);
+    public void Over() => SafePlay(_over);
+    public void Good() => SafePlay(_good);
 
-        public void SetVolume(double v)
+    // Built per call: the pitch climbs with each hit of a series.
+    public void Pop(int n) => SafePlay(Make(Tone(60, _ => 520 + 60 * n, 0.3 * _vol)));
+
+    static void SafePlay(SoundPlayer? p) { try { p?.Play(); } catch { } }
+
+    static double Lerp(double a, double b, double t) => a + (b - a) * t;
+
+    /// <summary>A sine tone that slides through <paramref name="freqAt"/>, with an amplitude
+    /// envelope (short attack + release) so it doesn't click at the edges.</summary>
+    static float[] Tone(int ms, Func<double, double> freqAt, double vol)
+    {
+        int n = Math.Max(1, Rate * ms / 1000);
+        var buf = new float[n];
+        double phase = 0;
+        double attack = Rate * 0.005, release = Rate * 0.02; // seconds → samples
+        for (int i = 0; i < n; i++)
         {
-            v = Math.Clamp(v, 0, 1);
-            if (Math.Abs(v - _vol) < 1e-6) return;
-            _vol = v;
-            Rebuild();
+            double t = (double)i / n;
+            phase += 2 * Math.PI * freqAt(t) / Rate;
+            double env = Math.Min(1, Math.Min(i / attack, (n - i) / release));
+            buf[i] = (float)(Math.Sin(phase) * vol * env);
         }
+        return buf;
+    }
 
-        void Rebuild()
-        {
-            var old = new[] { _jump, _point, _over };
-            _jump = Make(Tone(110, t => Lerp(620, 1020, t), 0.32 * _vol));           // quick rising blip
-            _point = Make(Concat(Tone(70, _ => 1180, 0.3 * _vol),                   // two-note up-tick
-                                 Silence(45),
-                                 Tone(95, _ => 1480, 0.3 * _vol)));
-            _over = Make(Tone(320, t => Lerp(440, 130, t), 0.34 * _vol));           // falling crash
-            foreach (var p in old) p?.Dispose();
-        }
+    static float[] Silence(int ms) => new float[Math.Max(0, Rate * ms / 1000)];
 
-        public void Jump() => SafePlay(_jump);
-        public void Point() => SafePlay(_point);
-        public void Over() => SafePlay(_over);
+    static float[] Concat(params float[][] parts)
+    {
+        int n = 0;
+        foreach (var p in parts) n += p.Length;
+        var buf = new float[n];
+        int o = 0;
+        foreach (var p in parts) { Array.Copy(p, 0, buf, o, p.Length); o += p.Length; }
+        return buf;
+    }
 
-        static void SafePlay(SoundPlayer? p) { try { p?.Play(); } catch { } }
+    static SoundPlayer Make(float[] mono)
+    {
+        var player = new SoundPlayer(BuildWav(mono));
+        try { player.Load(); } catch { }
+        return player;
+    }
 
-        static double Lerp(double a, double b, double t) => a + (b - a) * t;
-
-        /// <summary>A sine tone that slides through <paramref name="freqAt"/>, with an amplitude
-        /// envelope (short attack + release) so it doesn't click at the edges.</summary>
-        static float[] Tone(int ms, Func<double, double> freqAt, double vol)
-        {
-            int n = Math.Max(1, Rate * ms / 1000);
-            var buf = new float[n];
-            double phase = 0;
-            double attack = Rate * 0.005, release = Rate * 0.02; // seconds → samples
-            for (int i = 0; i < n; i++)
-            {
-                double t = (double)i / n;
-                phase += 2 * Math.PI * freqAt(t) / Rate;
-                double env = Math.Min(1, Math.Min(i / attack, (n - i) / release));
-                buf[i] = (float)(Math.Sin(phase) * vol * env);
-            }
-            return buf;
-        }
-
-        static float[] Silence(int ms) => new float[Math.Max(0, Rate * ms / 1000)];
-
-        static float[] Concat(params float[][] parts)
-        {
-            int n = 0;
-            foreach (var p in parts) n += p.Length;
-            var buf = new float[n];
-            int o = 0;
-            foreach (var p in parts) { Array.Copy(p, 0, buf, o, p.Length); o += p.Length; }
-            return buf;
-        }
-
-        static SoundPlayer Make(float[] mono)
-        {
-            var player = new SoundPlayer(BuildWav(mono));
-            try { player.Load(); } catch { }
-            return player;
-        }
-
-        static MemoryStream BuildWav(float[] mono)
-        {
-            var ms = new MemoryStream();
-            var w = new BinaryWriter(ms);
-            int dataBytes = mono.Length * 2;
-            w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
-            w.Write(36 + dataBytes);
-            w.Write(System.Text.Encoding.ASCII.GetBytes("WAVE"));
-            w.Write(System.Text.Encoding.ASCII.GetBytes("fmt "));
-            w.Write(16);              // PCM fmt chunk size
-            w.Write((short)1);        // PCM
-            w.Write((short)1);        // mono
-            w.Write(Rate);
-            w.Write(Rate * 2);        // byte rate
-            w.Write((short)2);        // block align
-            w.Write((short)16);       // bits per sample
-            w.Write(System.Text.Encoding.ASCII.GetBytes("data"));
-            w.Write(dataBytes);
-            foreach (var f in mono) w.Write((short)(Math.Clamp(f, -1f, 1f) * 32767));
-            w.Flush();
-            ms.Position = 0;
-            return ms;
-        }
+    static MemoryStream BuildWav(float[] mono)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        int dataBytes = mono.Length * 2;
+        w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
+        w.Write(36 + dataBytes);
+        w.Write(System.Text.Encoding.ASCII.GetBytes("WAVE"));
+        w.Write(System.Text.Encoding.ASCII.GetBytes("fmt "));
+        w.Write(16);              // PCM fmt chunk size
+        w.Write((short)1);        // PCM
+        w.Write((short)1);        // mono
+        w.Write(Rate);
+        w.Write(Rate * 2);        // byte rate
+        w.Write((short)2);        // block align
+        w.Write((short)16);       // bits per sample
+        w.Write(System.Text.Encoding.ASCII.GetBytes("data"));
+        w.Write(dataBytes);
+        foreach (var f in mono) w.Write((short)(Math.Clamp(f, -1f, 1f) * 32767));
+        w.Flush();
+        ms.Position = 0;
+        return ms;
     }
 }
