@@ -15,7 +15,8 @@ namespace Bralaria;
 /// </summary>
 public class MainWindow : Window
 {
-    static readonly Brush Ink = B(234, 234, 242), Backdrop = B(23, 18, 31);
+    static readonly Brush Ink = B(234, 234, 242), Backdrop = B(23, 18, 31),
+        Good = B(83, 224, 141), Warn = B(255, 192, 97), Danger = B(255, 92, 122);
 
     readonly NovacsOrb _orb = new() { Width = 260 };
     readonly Button _scan = new() { Content = "Scan", Padding = new Thickness(18, 4, 18, 4) };
@@ -171,7 +172,7 @@ public class MainWindow : Window
             _rows.Add(new ResultRow
             {
                 Level = level.ToString(),
-                LevelColor = level switch { ThreatLevel.Info => B(83, 224, 141), ThreatLevel.Medium => B(255, 192, 97), _ => B(255, 92, 122) },
+                LevelColor = level switch { ThreatLevel.Info => Good, ThreatLevel.Medium => Warn, _ => Danger },
                 Score = $"{f.Confidence * 100:0}%",
                 Name = f.Title,
                 Path = strongest.Evidence.GetValueOrDefault("path") ?? strongest.Evidence.GetValueOrDefault("module_path") ?? "",
