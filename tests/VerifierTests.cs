@@ -34,7 +34,7 @@ public class VerifierTests
     [Fact]
     public void ProcessThatExitedRefutesItsFinding()
     {
-        using var process = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })!;
+        using var process = Process.Start(new ProcessStartInfo("dotnet", "--version") { UseShellExecute = false })!;
         process.WaitForExit();
 
         var finding = Verified("dual_use", ("pid", process.Id));
