@@ -373,6 +373,8 @@ namespace Bralaria
             }
             else if (_phase == Phase.Steady)
             {
+                // The cursor arrives from where the tracking orb ended: the clock starts once it is in the ring.
+                if (_steadyTime == 0 && (_steadyCenter - _lastMouse).Length > 16) return;
                 _steadyTime += dt;
                 double d = (_steadyCenter - _lastMouse).Length;
                 _steadySumSq += d * d;
