@@ -11,8 +11,8 @@ namespace Bralaria.Agents;
 /// looked at again:</para>
 /// <list type="bullet">
 ///   <item><c>manual_map</c> / <c>rwx_memory</c> / <c>unbacked_memory</c> — re-read the
-///   process's address space; for a mapped image the region bases must still begin with a PE
-///   header.</item>
+///   process's address space; for a mapped image the regions' first pages must still hold a PE
+///   header, intact or with its DOS header wiped.</item>
 ///   <item><c>thread_anomaly</c> — thread start addresses must still land outside every
 ///   mapped module.</item>
 ///   <item><c>foreign_module</c> — re-verify the file's signature; it must still fail.</item>
@@ -108,16 +108,16 @@ internal static class Verifier
 
         if (finding.Category.Equals("manual_map", StringComparison.OrdinalIgnoreCase))
         {
-            // The original observation was a PE header at the base of unbacked private memory,
-            // so the faithful re-observation is the same read of each region's head.
-            var heads = NativeMethods.ReadRegionHeads(pid, exec.Take(24).Select(r => r.Base), 0x40);
+            // The original observation was a PE header, intact or with its DOS header wiped, at the head of
+            // unbacked private memory, so the faithful re-observation is the same read of each region's first page.
+            var heads = NativeMethods.ReadRegionHeads(pid, exec.Take(24).Select(r => r.Base), 4096);
             if (heads.Count == 0)
                 return (VerificationState.NotVerifiable, "The address space could not be re-read on the second pass, so the mapped-image claim could be neither confirmed nor refuted. This is a coverage gap, not an absence of evidence.");
 
-            var still = heads.Count(h => NativeMethods.LooksLikePe(h.Value));
+            var still = heads.Count(h => NativeMethods.LooksLikePe(h.Value) || NativeMethods.LooksLikeStrippedPe(h.Value));
             return still == 0
-                ? (VerificationState.Unconfirmed, "Private executable memory is still present, but a second read found no PE header at any region base — the mapped-image claim did not reproduce.")
-                : (VerificationState.Confirmed, $"Re-read the address space: {still} region(s) still begin with a PE header in unbacked private memory.");
+                ? (VerificationState.Unconfirmed, "Private executable memory is still present, but a second read found no PE header in any region's first page — the mapped-image claim did not reproduce.")
+                : (VerificationState.Confirmed, $"Re-read the address space: {still} region(s) still hold a PE header in unbacked private memory.");
         }
 
         return (VerificationState.Confirmed, $"Re-read the address space: {exec.Count} private executable region(s) still present.");

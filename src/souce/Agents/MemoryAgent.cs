@@ -87,8 +87,8 @@ internal sealed class MemoryAgent : ScannerAgent
             var rwx  = exec.Where(r => r.WritableAndExecutable).ToList();
             var big  = exec.Where(r => r.Size >= LargeRegion).OrderByDescending(r => r.Size).ToList();
 
-            // PE sniff on the first 64 bytes of the 24 largest candidates.
-            var heads = NativeMethods.ReadRegionHeads(pid, big.Take(24).Select(r => r.Base), 64);
+            // PE sniff on the first page of the 24 largest candidates, where e_lfanew may place the PE signature.
+            var heads = NativeMethods.ReadRegionHeads(pid, big.Take(24).Select(r => r.Base), 4096);
             var peBacked = big.Where(r => heads.TryGetValue(r.Base, out var b) && NativeMethods.LooksLikePe(b)).ToList();
             // The strict check above rejects regions whose MZ header was erased, which manual mappers
             // do to defeat header scanning. Probe for such stripped PE images too.
