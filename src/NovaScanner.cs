@@ -374,9 +374,9 @@ namespace Bralaria
             else if (_phase == Phase.Steady)
             {
                 // The cursor arrives from where the tracking orb ended: the clock starts once it is in the ring.
-                if (_steadyTime == 0 && (_steadyCenter - _lastMouse).Length > 16) return;
-                _steadyTime += dt;
                 double d = (_steadyCenter - _lastMouse).Length;
+                if (_steadyTime == 0 && d > 16) return;
+                _steadyTime += dt;
                 _steadySumSq += d * d;
                 _steadySamples++;
                 Hud($"STEADINESS — {Math.Max(0, SteadySeconds - _steadyTime):0.0}s   hold still…");
