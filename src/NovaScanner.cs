@@ -70,6 +70,7 @@ namespace Bralaria
 
         // ── steadiness ──────────────────────────────────────────────────
         private const double SteadySeconds = 5;
+        private const double SteadyRingRadius = 16;
         private Point _steadyCenter;
         private double _steadyTime, _steadySumSq;
         private int _steadySamples;
@@ -323,7 +324,7 @@ namespace Bralaria
             _phase = Phase.Steady;
             _steadyCenter = new Point(_arena.ActualWidth / 2, _arena.ActualHeight / 2);
             Hud($"STEADINESS — rest your hand, hold the cursor inside the ring ({SteadySeconds:0}s)");
-            PlaceTarget(_steadyCenter.X, _steadyCenter.Y, 16,
+            PlaceTarget(_steadyCenter.X, _steadyCenter.Y, SteadyRingRadius,
                 Brushes.Transparent);
             _target.Stroke = Warn;
             _target.StrokeThickness = 2.5;
@@ -375,7 +376,7 @@ namespace Bralaria
             {
                 // The cursor arrives from where the tracking orb ended: the clock starts once it is in the ring.
                 double d = (_steadyCenter - _lastMouse).Length;
-                if (_steadyTime == 0 && d > 16) return;
+                if (_steadyTime == 0 && d > SteadyRingRadius) return;
                 _steadyTime += dt;
                 _steadySumSq += d * d;
                 _steadySamples++;
