@@ -1,73 +1,11 @@
-using System;
-using System.Collections;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
-using System.Diagnostics.Eventing.Reader;
-using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Management;
-using System.Net.Http;
-using System.Net.Security;
-using System.Net.WebSockets;
-using System.Security;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.ServiceProcess;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Unicode;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Forms;
-using System.Windows.Input;
-using System.Windows.Media;
 using System.Xml.Linq;
 using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using EnumerationOptions = System.IO.EnumerationOptions;
-using WinApplication = System.Windows.Application;
-using WinBrush = System.Windows.Media.Brush;
-using WinClipboard = System.Windows.Clipboard;
-using WinCursors = System.Windows.Input.Cursors;
-using WinColor = System.Windows.Media.Color;
-using WinColorConverter = System.Windows.Media.ColorConverter;
-using WinContextMenu = System.Windows.Controls.ContextMenu;
-using WinCursor = System.Windows.Input.Cursor;
-using WinDataFormats = System.Windows.DataFormats;
-using WinDragDrop = System.Windows.DragDrop;
-using WinFile = System.IO.File;
-using WinFontFamily = System.Windows.Media.FontFamily;
-using WinFontStyles = System.Windows.FontStyles;
-using WinIDataObject = System.Windows.IDataObject;
-using WinMessageBox = System.Windows.MessageBox;
-using WinMessageBoxButton = System.Windows.MessageBoxButton;
-using WinMessageBoxImage = System.Windows.MessageBoxImage;
-using WinMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WinOrientation = System.Windows.Controls.Orientation;
-using WinScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
-using WinSelectionMode = System.Windows.Controls.SelectionMode;
-using WinSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WinStretch = System.Windows.Media.Stretch;
-using WinSystemFonts = System.Windows.SystemFonts;
-using WinTextDecorationCollection = System.Windows.TextDecorationCollection;
-using WinTextDecorations = System.Windows.TextDecorations;
-using WinTextWrapping = System.Windows.TextWrapping;
-using WinThickness = System.Windows.Thickness;
-using WinUIElement = System.Windows.UIElement;
-using WinVisibility = System.Windows.Visibility;
-using WinWindow = System.Windows.Window;
-using WinWindowState = System.Windows.WindowState;
 
 namespace Bralaria.Agents
 {
@@ -243,7 +181,7 @@ namespace Bralaria.Agents
                 var info = new SignatureInfo();
                 try
                 {
-                    if (!WinFile.Exists(p)) { info.Status = "Missing"; return info; }
+                    if (!File.Exists(p)) { info.Status = "Missing"; return info; }
                     int hr = NativeMethods.VerifyFileFull(p, out string? catalog);
                     info.Catalog = catalog;
                     info.Status = hr switch
@@ -454,7 +392,7 @@ namespace Bralaria.Agents
                         string ext = Path.GetExtension(f);
                         if (ext.Equals(".exe", StringComparison.OrdinalIgnoreCase) || ext.Equals(".dll", StringComparison.OrdinalIgnoreCase) || ext.Equals(".sys", StringComparison.OrdinalIgnoreCase))
                         {
-                            try { if (WinFile.GetLastWriteTime(f) > cutoff) files.Add(f); } catch { }
+                            try { if (File.GetLastWriteTime(f) > cutoff) files.Add(f); } catch { }
                             if (files.Count > 1500) return files;
                         }
                     }
