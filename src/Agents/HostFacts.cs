@@ -204,7 +204,7 @@ namespace Bralaria.Agents
         // Subject CN of the file or its catalog.
         internal static string ReadSignerName(string filePath, string? catalogPath)
         {
-            string target = string.IsNullOrEmpty(catalogPath) ? filePath : catalogPath!;
+            string target = string.IsNullOrEmpty(catalogPath) ? filePath : catalogPath;
             try
             {
                 using var cert = X509Certificate.CreateFromSignedFile(target);

@@ -74,7 +74,7 @@ internal sealed class MemoryAgent : ScannerAgent
     private IEnumerable<Detection> StageManualMap()
     {
         var found = new List<Detection>();
-        var byPid = HostFacts.Processes.ToDictionary(p => p.Pid, p => p);
+        var byPid = HostFacts.Processes.ToDictionary(p => p.Pid);
         int i = 0;
         foreach (var (pid, regions) in _regions)
         {
@@ -179,7 +179,7 @@ internal sealed class MemoryAgent : ScannerAgent
     private IEnumerable<Detection> StageThreads()
     {
         var found = new List<Detection>();
-        var byPid = HostFacts.Processes.ToDictionary(p => p.Pid, p => p);
+        var byPid = HostFacts.Processes.ToDictionary(p => p.Pid);
         var pids = _regions.Keys.ToList();
         for (int i = 0; i < pids.Count; i++)
         {
@@ -264,7 +264,7 @@ internal sealed class MemoryAgent : ScannerAgent
     private IEnumerable<Detection> StagePhantomModules()
     {
         var found = new List<Detection>();
-        var byPid = HostFacts.Processes.ToDictionary(p => p.Pid, p => p);
+        var byPid = HostFacts.Processes.ToDictionary(p => p.Pid);
         // Invert: module path -> host processes, verified once rather than per process.
         var missing = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         int checkedPaths = 0;

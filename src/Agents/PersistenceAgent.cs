@@ -357,7 +357,7 @@ namespace Bralaria.Agents
                     Severity = severity,
                     Confidence = confidence,
                     Category = "autorun",
-                    Subject = string.IsNullOrEmpty(row.Name) ? target : row.Name!,
+                    Subject = string.IsNullOrEmpty(row.Name) ? target : row.Name,
                     Mitre = "T1547.001",
                     Description = $"Registry value '{row.Name}' under {row.Key} launches {row.Value}."
                                 + (matchedPattern.Length > 0 ? " The file name matches a pattern used by publicly distributed cheat loaders." : "")
@@ -403,7 +403,7 @@ namespace Bralaria.Agents
             {
                 if (ti % 50 == 0) Tick(ti / (double)Math.Max(tasks.Count, 1), "");
                 var t = tasks[ti];
-                var exec = t.Execute ?? "";
+                var exec = t.Execute;
                 try { exec = Environment.ExpandEnvironmentVariables(exec); } catch { }
                 exec = exec.Trim('"');
                 if (!HostFacts.IsUserWritablePath(exec)) continue;
@@ -427,7 +427,7 @@ namespace Bralaria.Agents
             }
 
             if (found.Count == 0) Clean("Startup folder and scheduled tasks",
-                $"no user-writable auto-start binaries");
+                "no user-writable auto-start binaries");
             return found;
         }
 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using Bralaria;
 
 namespace Bralaria.Agents;
 
@@ -180,8 +179,7 @@ internal static class Verifier
                 ", which contradicts the unsigned-module basis of this finding.");
         }
 
-        var why = "still fails Authenticode verification";
-        return (VerificationState.Confirmed, "File re-read from disk and " + why + ".");
+        return (VerificationState.Confirmed, "File re-read from disk and still fails Authenticode verification.");
     }
 
     private static (VerificationState, string) VerifyPhantom(Dictionary<string, string> evidence)
