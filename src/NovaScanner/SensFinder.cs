@@ -476,11 +476,11 @@ namespace Bralaria
             if (tracking < 45) factor *= 0.92;
 
             double targetEdpi = Math.Clamp(edpi * factor, 300, 3500);
-            double recSens800 = Math.Round(targetEdpi / 10.0) * 10.0;   // nearest 10 eDPI
-            double recSensActual = Math.Round(recSens800 / _dpi, 2);
+            double recEdpi = Math.Round(targetEdpi / 10.0) * 10.0;   // nearest 10 eDPI
+            double recSensActual = Math.Round(recEdpi / _dpi, 2);
 
             string dpiNote = _dpi < 800
-                ? $"Consider 800 DPI (finer increments); with sens {recSens800 / 800.0:0.00} that keeps the same eDPI."
+                ? $"Consider 800 DPI (finer increments); with sens {recEdpi / 800.0:0.00} that keeps the same eDPI."
                 : (_dpi > 1600
                     ? "High DPI is fine — just keep Windows pointer speed at 6/11 and raw input on."
                     : "Your DPI is in the sweet spot (800–1600).");
@@ -495,10 +495,10 @@ namespace Bralaria
                 r.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(92) });
                 r.ColumnDefinitions.Add(new ColumnDefinition());
                 var n = new TextBlock { Text = name, Foreground = Dim, FontSize = 12 };
-                var spd = new TextBlock { Text = val, Foreground = color, FontSize = 12, FontWeight = FontWeights.Bold };
+                var valueText = new TextBlock { Text = val, Foreground = color, FontSize = 12, FontWeight = FontWeights.Bold };
                 var nt = new TextBlock { Text = note, Foreground = Dim, FontSize = 11, TextWrapping = TextWrapping.Wrap };
-                Grid.SetColumn(spd, 1); Grid.SetColumn(nt, 2);
-                r.Children.Add(n); r.Children.Add(spd); r.Children.Add(nt);
+                Grid.SetColumn(valueText, 1); Grid.SetColumn(nt, 2);
+                r.Children.Add(n); r.Children.Add(valueText); r.Children.Add(nt);
                 _results.Children.Add(r);
             }
             Metric("Reaction", $"{reaction:0} ms", Grade(reaction, 320, 450), "snap decisions (with pointer travel)");
@@ -521,10 +521,10 @@ namespace Bralaria
             recLine.Inlines.Add(new Run("Recommended:  ") { Foreground = Dim });
             recLine.Inlines.Add(new Run($"sens {recSensActual:0.00} @ {_dpi:0} DPI")
                 { Foreground = Accent, FontWeight = FontWeights.Bold });
-            recLine.Inlines.Add(new Run($"   (eDPI {recSens800:0} · {Cm360Constant / recSens800:0.0} cm/360)")
+            recLine.Inlines.Add(new Run($"   (eDPI {recEdpi:0} · {Cm360Constant / recEdpi:0.0} cm/360)")
                 { Foreground = Dim });
             _results.Children.Add(recLine);
-            _results.Children.Add(Label($"same feel:  {recSens800 / 400:0.00} @ 400 DPI   ·   {recSens800 / 800:0.00} @ 800 DPI   ·   {recSens800 / 1600:0.00} @ 1600 DPI",
+            _results.Children.Add(Label($"same feel:  {recEdpi / 400:0.00} @ 400 DPI   ·   {recEdpi / 800:0.00} @ 800 DPI   ·   {recEdpi / 1600:0.00} @ 1600 DPI",
                 Dim, 11));
             var dpiLine = Label(dpiNote, Dim, 11); dpiLine.TextWrapping = TextWrapping.Wrap;
             dpiLine.Margin = new Thickness(0, 4, 0, 0);
