@@ -99,7 +99,7 @@ namespace Bralaria.Agents
 
         private static List<ProcInfo> CollectProcesses()
         {
-            var list = new Dictionary<int, ProcInfo>();
+            var byPid = new Dictionary<int, ProcInfo>();
             try
             {
                 using var searcher = new ManagementObjectSearcher("SELECT ProcessId, ParentProcessId, Name, ExecutablePath, CommandLine, CreationDate FROM Win32_Process");
@@ -116,7 +116,7 @@ namespace Bralaria.Agents
                         }
                         catch { }
 
-                        list[pid] = new ProcInfo
+                        byPid[pid] = new ProcInfo
                         {
                             Pid = pid,
                             Ppid = Convert.ToInt32(mo["ParentProcessId"] ?? 0),
@@ -135,7 +135,7 @@ namespace Bralaria.Agents
             {
                 try
                 {
-                    if (!list.TryGetValue(p.Id, out ProcInfo? info)) { info = new ProcInfo { Pid = p.Id, Name = p.ProcessName + ".exe" }; list[p.Id] = info; }
+                    if (!byPid.TryGetValue(p.Id, out ProcInfo? info)) { info = new ProcInfo { Pid = p.Id, Name = p.ProcessName + ".exe" }; byPid[p.Id] = info; }
                     info.Threads = p.Threads.Count;
                     info.Handles = p.HandleCount;
                     info.WorkingSet = p.WorkingSet64;
@@ -143,7 +143,7 @@ namespace Bralaria.Agents
                 catch { }
                 finally { try { p.Dispose(); } catch { } }
             }
-            return list.Values.ToList();
+            return byPid.Values.ToList();
         }
 
         private static Lazy<Dictionary<int, List<string>>> _modules = new(CollectModules, LazyThreadSafetyMode.ExecutionAndPublication);

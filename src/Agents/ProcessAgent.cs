@@ -110,8 +110,8 @@ sealed class ProcessAgent : ScannerAgent
                 // Its own directory is expected; the finding is a library pulled from somewhere the
                 // host has no business loading from (temp/cache/download folders).
                 if (!HostFacts.IsUserWritablePath(path)) continue;
-                string pDir = path.ToLowerInvariant();
-                if (hostDir.Length > 0 && pDir.StartsWith(hostDir, StringComparison.Ordinal)) continue;
+                string lowerPath = path.ToLowerInvariant();
+                if (hostDir.Length > 0 && lowerPath.StartsWith(hostDir, StringComparison.Ordinal)) continue;
                 var sig = HostFacts.Signature(path);
                 if (sig.IsValid && Knowledge.TrustedSignerNote(sig.Signer).Length > 0) continue;
                 if (!byModule.TryGetValue(path, out var hosts)) byModule[path] = hosts = new List<string>();
