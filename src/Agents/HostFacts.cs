@@ -187,7 +187,7 @@ namespace Bralaria.Agents
                     info.Status = hr switch
                     {
                         0 => "Valid",
-                        unchecked((int)0x800B0100) => "NotSigned",    // TRUST_E_NOSIGNATURE
+                        NativeMethods.TrustENoSignature => "NotSigned",
                         unchecked((int)0x80096010) => "HashMismatch", // TRUST_E_BAD_DIGEST
                         unchecked((int)0x800B0001) => "Unknown",      // TRUST_E_PROVIDER_UNKNOWN
                         unchecked((int)0x800B0003) => "Unknown",      // TRUST_E_SUBJECT_FORM_UNKNOWN

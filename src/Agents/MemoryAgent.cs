@@ -19,7 +19,7 @@ internal sealed class MemoryAgent : ScannerAgent
     /// <summary>Regions smaller than a page cannot hold a viable image and are dominated by stack
     /// guards and heap slack that produce noise without signal.</summary>
     private const int MinRegion = 4096;
-    private const int LargeRegion = 65536;
+    internal const int LargeRegion = 65536;
     private const int MaxProcesses = 1000;
 
     private static readonly byte[] SyscallPrologue = { 0x4C, 0x8B, 0xD1, 0xB8 };

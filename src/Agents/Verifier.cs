@@ -100,7 +100,7 @@ internal static class Verifier
             return (VerificationState.NotVerifiable,
                 $"Process {pid} could not be reopened for a second read, so the region could not be re-observed.");
 
-        var exec = regions.Where(r => r.Executable && r.Private && r.Size >= 64 * 1024).ToList();
+        var exec = regions.Where(r => r.Executable && r.Private && r.Size >= MemoryAgent.LargeRegion).ToList();
         if (exec.Count == 0)
             return (VerificationState.Unconfirmed,
                 "On re-inspection the process no longer holds private executable memory of the reported size — the original observation did not reproduce.");

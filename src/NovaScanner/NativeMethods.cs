@@ -18,7 +18,7 @@ internal static class NativeMethods
     private const int ThreadQuerySetWin32StartAddress = 9;
     private const int GwlExStyle = -20;
     private const int WsExTopMost = 0x8, WsExTransparent = 0x20, WsExLayered = 0x80000;
-    private const int TrustENoSignature = unchecked((int)0x800B0100);
+    internal const int TrustENoSignature = unchecked((int)0x800B0100);
     private const uint WtdUiNone = 2, WtdRevokeNone = 0, WtdChoiceFile = 1, WtdChoiceCatalog = 2;
     private const uint WtdStateActionVerify = 1, WtdStateActionClose = 2;
     private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
