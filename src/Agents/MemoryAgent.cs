@@ -20,6 +20,8 @@ internal sealed class MemoryAgent : ScannerAgent
     /// guards and heap slack that produce noise without signal.</summary>
     private const int MinRegion = 4096;
     internal const int LargeRegion = 65536;
+    /// <summary>Bytes read at a region's base for the PE probe: the first page, where e_lfanew may place the PE signature.</summary>
+    internal const int PeProbeBytes = 4096;
     private const int MaxProcesses = 1000;
 
     private static readonly byte[] SyscallPrologue = { 0x4C, 0x8B, 0xD1, 0xB8 };
@@ -88,7 +90,7 @@ internal sealed class MemoryAgent : ScannerAgent
             var big  = exec.Where(r => r.Size >= LargeRegion).OrderByDescending(r => r.Size).ToList();
 
             // PE sniff on the first page of the 24 largest candidates, where e_lfanew may place the PE signature.
-            var heads = NativeMethods.ReadRegionHeads(pid, big.Take(24).Select(r => r.Base), 4096);
+            var heads = NativeMethods.ReadRegionHeads(pid, big.Take(24).Select(r => r.Base), PeProbeBytes);
             var peBacked = big.Where(r => heads.TryGetValue(r.Base, out var b) && NativeMethods.LooksLikePe(b)).ToList();
             // The strict check above rejects regions whose MZ header was erased, which manual mappers
             // do to defeat header scanning. Probe for such stripped PE images too.

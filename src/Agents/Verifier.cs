@@ -109,7 +109,7 @@ internal static class Verifier
         {
             // The original observation was a PE header, intact or with its DOS header wiped, at the head of
             // unbacked private memory, so the faithful re-observation is the same read of each region's first page.
-            var heads = NativeMethods.ReadRegionHeads(pid, exec.Take(24).Select(r => r.Base), 4096);
+            var heads = NativeMethods.ReadRegionHeads(pid, exec.Take(24).Select(r => r.Base), MemoryAgent.PeProbeBytes);
             if (heads.Count == 0)
                 return (VerificationState.NotVerifiable, "The address space could not be re-read on the second pass, so the mapped-image claim could be neither confirmed nor refuted. This is a coverage gap, not an absence of evidence.");
 
