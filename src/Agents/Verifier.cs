@@ -149,7 +149,10 @@ internal static class Verifier
         }
         catch
         {
-            return (VerificationState.Unconfirmed, "Process exited before its threads could be re-read.");
+            // Only a process that is gone refutes; a denied thread read is an opaque answer.
+            return ProcessAlive(pid, out state, out reason)
+                ? (VerificationState.NotVerifiable, $"Threads of process {pid} could not be re-read, so thread origins were not re-resolved.")
+                : (state, reason);
         }
 
         return outside switch
