@@ -25,4 +25,12 @@ public class ScanTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public async Task StoppedScanLeavesNoAgentMarkedComplete()
+    {
+        await Assert.ThrowsAsync<OperationCanceledException>(() => MultiAgentScan.RunAsync(new CancellationToken(canceled: true)));
+
+        Assert.All(MultiAgentScan.Agents.Take(4), a => Assert.NotEqual("complete", a.Stage));
+    }
 }

@@ -182,8 +182,11 @@ namespace Bralaria.Agents
                     ? $"detection list ready — {deep} deep-scan finding(s) + {specialty} live-system detection(s)"
                     : $"detection list ready — {specialty} live-system detection(s)")
                     + (deepFailure.Length > 0 ? "  [deep scan incomplete: " + deepFailure + "]" : "");
-                progress.Percent = 100;
-                progress.Stage = "complete";
+                if (!Cancel.IsCancellationRequested)
+                {
+                    progress.Percent = 100;
+                    progress.Stage = "complete";
+                }
                 progress.State = AgentState.Completed;
             }
             catch (Exception ex)

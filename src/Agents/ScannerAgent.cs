@@ -49,7 +49,7 @@ abstract class ScannerAgent
             if (cancel.IsCancellationRequested)
             {
                 Note($"cancelled before stage '{stage.Label}' — this check did not run");
-                break;
+                return all;
             }
             _stageStart = done;
             _stageWeight = stage.Weight;
