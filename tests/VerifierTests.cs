@@ -3,6 +3,7 @@ using Bralaria.Agents;
 
 namespace NovaScanner.Tests;
 
+[Collection("temp folder")]
 public class VerifierTests
 {
     static Finding Verified(string category, params (string Key, object Value)[] evidence)

@@ -375,7 +375,7 @@ namespace Bralaria.Agents
             string user = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             var roots = new[]
             {
-                Path.GetTempPath(),
+                Path.TrimEndingDirectorySeparator(Path.GetTempPath()),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp"),
                 Path.Combine(user, "Downloads"),
                 Path.Combine(user, "Desktop"),
