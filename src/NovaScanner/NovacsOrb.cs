@@ -57,7 +57,8 @@ public class NovacsOrb : Grid
         Children.Add(_fallback);
 
         Loaded += (_, _) => InitialiseAsync();
-        Unloaded += (_, _) => { try { _web.Dispose(); } catch { } };
+        // Unloaded also fires on a tab switch, and a disposed WebView2 cannot start again; release it at shutdown.
+        Dispatcher.ShutdownStarted += (_, _) => { try { _web.Dispose(); } catch { } };
     }
 
     // Current visual state (kept so MainWindow can push meaningful state).
@@ -133,6 +134,7 @@ public class NovacsOrb : Grid
 
     private void ShowFallback(string message)
     {
+        _pending.Clear();   // the page never comes, so nothing queued for it is ever sent
         _fallback.Text = message;
         _fallback.Visibility = Visibility.Visible;
         _web.Visibility = Visibility.Collapsed;
@@ -158,7 +160,7 @@ public class NovacsOrb : Grid
 
     private void Send(string script)
     {
-        if (!_ready) { _pending.Enqueue(script); return; }
+        if (!_ready) { if (_fallback.Visibility != Visibility.Visible) _pending.Enqueue(script); return; }
         _ = PostAsync(script);
     }
 
