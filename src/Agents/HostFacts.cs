@@ -41,7 +41,7 @@ namespace Bralaria.Agents
             (Environment.GetEnvironmentVariable("ProgramFiles(x86)") ?? @"C:\Program Files (x86)").TrimEnd('\\').ToLowerInvariant(),
         };
 
-        private static bool IsUnder(string normalizedLowerPath, string root) =>
+        internal static bool IsUnder(string normalizedLowerPath, string root) =>
             normalizedLowerPath.Length == root.Length
                 ? string.Equals(normalizedLowerPath, root, StringComparison.Ordinal)
                 : normalizedLowerPath.Length > root.Length

@@ -111,7 +111,7 @@ sealed class ProcessAgent : ScannerAgent
                 // host has no business loading from (temp/cache/download folders).
                 if (!HostFacts.IsUserWritablePath(path)) continue;
                 string lowerPath = path.ToLowerInvariant();
-                if (hostDir.Length > 0 && lowerPath.StartsWith(hostDir + Path.DirectorySeparatorChar, StringComparison.Ordinal)) continue;
+                if (hostDir.Length > 0 && HostFacts.IsUnder(lowerPath, hostDir)) continue;
                 var sig = HostFacts.Signature(path);
                 if (sig.IsValid && Knowledge.TrustedSignerNote(sig.Signer).Length > 0) continue;
                 if (!byModule.TryGetValue(path, out var hosts)) byModule[path] = hosts = new List<string>();
